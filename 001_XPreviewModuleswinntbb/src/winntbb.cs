@@ -204,7 +204,8 @@ namespace XPreview.Modules.winntbb
 			// Load Resources ! //
 			bmp100 = Manager.GetResourceBitmap(Filename, 100);
 			// Only the background is resized. All other bitmaps are drawn at their native size.
-			bmp103 = Manager.ResizeBitmap(Manager.GetResourceBitmap(Filename, 103), 640, 480);
+			bmp103 = Manager.GetResourceBitmap(Filename, 103);
+			if (bmp103 != null) bmp103 = Manager.ResizeBitmap(bmp103, 640, 480);
 			bmp104 = Manager.GetResourceBitmap(Filename, 104);
 			bmp105 = Manager.GetResourceBitmap(Filename, 105);
 			bmp109 = Manager.GetResourceBitmap(Filename, 109);
@@ -344,11 +345,11 @@ namespace XPreview.Modules.winntbb
 				menuModule.Visible = false;
 			}
 			menuAbout = null;
-			pictureboxWorking1 = null;
-			pictureboxWorking2 = null;
-			pictureboxWorking3 = null;
-			pictureboxWorking4 = null;
-			pictureboxWorking5 = null;
+			pictureboxWorking1.Image = null;
+			pictureboxWorking2.Image = null;
+			pictureboxWorking3.Image = null;
+			pictureboxWorking4.Image = null;
+			pictureboxWorking5.Image = null;
 
 			// Update Module Information
 			thisModule.File.Filename = "";
