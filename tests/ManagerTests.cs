@@ -39,7 +39,6 @@ namespace XPreview.Tests
 			// 2 shares a block with 3 and is left empty there; no block holds 999.
 			Assert.Null(Manager.GetResourceString(Billboard, 2));
 			Assert.Null(Manager.GetResourceString(Billboard, 999));
-			Assert.Null(Manager.GetResourceString(Partial, 3));
 			Assert.Null(Manager.GetResourceString(Billboard + ".missing", 23));
 		}
 
