@@ -29,6 +29,15 @@ namespace XPreview.Tests
 			for (int y = 8; y < 40; y++)
 				for (int x = 8; x < 56; x++)
 					Assert.Equal(Color.FromArgb(200, 40, 10).ToArgb(), result.GetPixel(x, y).ToArgb());
+
+			// No Graphics draws into an indexed format, so an 8-bit source is scaled into 32 bits.
+			Bitmap indexed = new Bitmap(4, 3, PixelFormat.Format8bppIndexed);
+			ColorPalette palette = indexed.Palette;
+			palette.Entries[0] = Color.FromArgb(200, 40, 10);
+			indexed.Palette = palette;
+			result = Manager.ResizeBitmap(indexed, 64, 48);
+			Assert.Equal(new Size(64, 48), result.Size);
+			Assert.Equal(Color.FromArgb(200, 40, 10).ToArgb(), result.GetPixel(32, 24).ToArgb());
 		}
 
 		[Fact]

@@ -129,9 +129,11 @@ namespace XPreview.ResourceManagement
         public static Bitmap ResizeBitmap(Bitmap OriginalBitmap, int NewWidth, int NewHeight)
         {
             // The copy keeps the source pixel format, so a palette-less 32-bit source stays 32-bit
-            // after scaling.
+            // after scaling. Graphics cannot draw into an indexed format, so an indexed source is
+            // scaled into 32-bit ARGB instead.
             Bitmap NewBitmap = new Bitmap(NewWidth, NewHeight,
-                                          OriginalBitmap.PixelFormat);
+                                          (OriginalBitmap.PixelFormat & PixelFormat.Indexed) != 0 ?
+                                          PixelFormat.Format32bppArgb : OriginalBitmap.PixelFormat);
             Graphics g = Graphics.FromImage(NewBitmap);
             g.CompositingQuality = CompositingQuality.HighQuality;
             g.SmoothingMode = SmoothingMode.HighQuality;
