@@ -1,10 +1,10 @@
 /*
  * Stand-in for the Windows API that XPreview.ResourceManagement calls (kernel32 LoadLibrary and
- * FreeLibrary, user32 LoadString and LoadImage, gdi32 CreatePalette and DeleteObject), for Mono
- * on Linux. It reads the DLL file as a PE image and finds its resources in the resource tables;
- * bitmaps and icons are decoded by libgdiplus, whose GpBitmap pointers are what Mono's
- * System.Drawing takes as an HBITMAP or HICON. XPreview.ResourceManagement.dll.config maps the
- * three DLL names to this library.
+ * FreeLibrary, user32 LoadString, LoadImage and DestroyIcon, gdi32 CreatePalette and
+ * DeleteObject), for Mono on Linux. It reads the DLL file as a PE image and finds its resources
+ * in the resource tables; bitmaps and icons are decoded by libgdiplus, whose GpBitmap pointers are
+ * what Mono's System.Drawing takes as an HBITMAP or HICON. XPreview.ResourceManagement.dll.config
+ * maps the three DLL names to this library.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -265,7 +265,13 @@ void *CreatePalette(const unsigned char *logpalette)
 	return p;
 }
 
-/* Frees a palette from CreatePalette, or else an image from LoadImage. */
+/* Frees an icon from LoadImage. */
+int DestroyIcon(void *icon)
+{
+	return icon && GdipDisposeImage(icon) == 0;
+}
+
+/* Frees a palette from CreatePalette, or else a bitmap from LoadImage. */
 int DeleteObject(void *object)
 {
 	if (!object)

@@ -121,7 +121,7 @@ namespace XPreview.ResourceManagement
             Icon IconPortion = new Icon(Icon.FromHandle(hImg),
                                         Icon.FromHandle(hImg).Width,
                                         Icon.FromHandle(hImg).Height);
-            Win32API.GDI32.DeleteObject(hImg);
+            Win32API.User32.DestroyIcon(hImg);
 
             return IconPortion;
         }
@@ -176,6 +176,9 @@ namespace XPreview.ResourceManagement.Win32API
         [DllImport("user32.dll", EntryPoint = "LoadImage", SetLastError = true)]
         internal static extern IntPtr LoadImage(IntPtr hinst, int lpszName, uint uType,
                                                 int cxDesired, int cyDesired, uint fuLoad);
+
+        [DllImport("user32.dll", EntryPoint = "DestroyIcon", SetLastError = true)]
+        internal static extern bool DestroyIcon(IntPtr hIcon);
     }
 
     internal class GDI32
