@@ -55,9 +55,9 @@ namespace XPreview.ResourceManagement
             // module, so the library can be freed before the handle is used.
             Win32API.Kernel32.FreeLibrary(hMod);
 
-            Bitmap NewBmp = new Bitmap(Image.FromHbitmap(hImg),
-                                       Image.FromHbitmap(hImg).Width,
-                                       Image.FromHbitmap(hImg).Height);
+            Bitmap HandleBmp = Image.FromHbitmap(hImg);
+            Bitmap NewBmp = new Bitmap(HandleBmp, HandleBmp.Width, HandleBmp.Height);
+            HandleBmp.Dispose();
             ColorPalette Pal = NewBmp.Palette;
 
             // A DIB section with more than 8 bits per pixel has no colour table, so GDI+ reports
@@ -85,9 +85,10 @@ namespace XPreview.ResourceManagement
 
                 IntPtr VGAhPal = Win32API.GDI32.CreatePalette(ref VGApal);
 
-                NewBmp = new Bitmap(Image.FromHbitmap(hImg, VGAhPal),
-                                    Image.FromHbitmap(hImg).Width,
-                                    Image.FromHbitmap(hImg).Height);
+                HandleBmp = Image.FromHbitmap(hImg, VGAhPal);
+                NewBmp.Dispose();
+                NewBmp = new Bitmap(HandleBmp, HandleBmp.Width, HandleBmp.Height);
+                HandleBmp.Dispose();
                 // The palette handle is only needed while FromHbitmap copies the pixels, so it is
                 // deleted straight after.
                 Win32API.GDI32.DeleteObject(VGAhPal);
