@@ -269,7 +269,9 @@ namespace XPreview.Modules.winntbb
 			}
 			
 			// Generate Screen Bitmap //
+			Image oldScreen = pictureboxScreen.Image;
 			pictureboxScreen.Image = (Image)GetScreenBitmap();
+			if (oldScreen != null) oldScreen.Dispose();
 
 			// Update Menu //
 			menuModule = parentMenu;
@@ -312,6 +314,8 @@ namespace XPreview.Modules.winntbb
 			AnimationStep = 0;
 
 			// Clear Resources
+			foreach (Bitmap loaded in new Bitmap[] {bmp100, bmp103, bmp104, bmp105, bmp109, bmp185, bmp186, bmp187, bmp188})
+				if (loaded != null) loaded.Dispose();
 			bmp100 = null;
 			bmp103 = null;
 			bmp104 = null;
