@@ -521,6 +521,8 @@ namespace XPreview.Modules.winntbb
 
 			stringFormat.Dispose();
 			fontTopDialog.Dispose();
+			DialogFont3.Dispose();
+			DialogFont4.Dispose();
 			outGraphics.Dispose();
 
 			return outBitmap;
