@@ -270,7 +270,7 @@ namespace XPreview.Modules.winntbb
 			
 			// Generate Screen Bitmap //
 			Image oldScreen = pictureboxScreen.Image;
-			pictureboxScreen.Image = (Image)GetScreenBitmap();
+			pictureboxScreen.Image = GetScreenBitmap();
 			if (oldScreen != null) oldScreen.Dispose();
 
 			// Update Menu //
@@ -537,9 +537,7 @@ namespace XPreview.Modules.winntbb
 			// AnimationStep runs from 0 to 29. The remainder picks the frame in the order 185,
 			// 186, 187, 188, 187, 186, which pulses the dot and then fades it back. For example,
 			// step 14 gives frame 2 (bmp187) on dot 3.
-			int currentImage = (AnimationStep % 6);
-
-			switch (currentImage)
+			switch (AnimationStep % 6)
 			{
 				case 0 : currentBitmap = bmp185; break;
 				case 1 : currentBitmap = bmp186; break;
@@ -549,8 +547,8 @@ namespace XPreview.Modules.winntbb
 				case 5 : currentBitmap = bmp186; break;
 			}
 			// The quotient, 0 to 4, selects which of the five dots is animated. The others show
-			// the resting bmp185. The integer division has already floored the value.
-			switch (System.Convert.ToInt32(Math.Floor((double)(AnimationStep / 6))))
+			// the resting bmp185.
+			switch (AnimationStep / 6)
 			{
 				case 0 :
 					pictureboxWorking1.Image = currentBitmap;
