@@ -464,8 +464,8 @@ namespace XPreview.Modules.winntbb
 			// one extra line of the font. This keeps the icons evenly spaced down the column.
 			float DialogLineHeight = HighestString(outGraphics, fontTopDialog, (int)DialogWidth2, stringFormat, displayString1, displayString2, displayString3, displayString4, displayString5) + fontTopDialog.GetHeight(outGraphics);
 
-			string DialogProgeString = "Setup will complete in approximately:";
-			string DialogProgeString2 = "     39 minutes";
+			string DialogProgressString = "Setup will complete in approximately:";
+			string DialogProgressString2 = "     39 minutes";
 
 
 			float DialogX3 = 213f;
@@ -486,10 +486,10 @@ namespace XPreview.Modules.winntbb
 			outGraphics.DrawImage(bmp105, new PointF(DialogX, DialogY + DialogLineHeight * 4));
 			outGraphics.DrawString(displayString5, fontTopDialog, Brushes.White, new RectangleF(new PointF(DialogX2, DialogY + DialogLineHeight * 4), new SizeF(DialogWidth2, DialogLineHeight)), stringFormat);
 
-			SizeF sizeDialogProgeString = outGraphics.MeasureString(DialogProgeString, new Font(fontTopDialog, FontStyle.Bold), (int)DialogWidth, stringFormat);
-			outGraphics.DrawString(DialogProgeString, new Font(fontTopDialog, FontStyle.Bold), Brushes.White, new RectangleF(new PointF(DialogX, DialogY + DialogLineHeight * 5), new SizeF(DialogWidth, sizeDialogProgeString.Height)), stringFormat);
-			SizeF sizeDialogProgeString2 = outGraphics.MeasureString(DialogProgeString2, new Font(fontTopDialog, FontStyle.Bold), (int)DialogWidth, stringFormat);
-			outGraphics.DrawString(DialogProgeString2, new Font(fontTopDialog, FontStyle.Bold), Brushes.White, new RectangleF(new PointF(DialogX, DialogY + DialogLineHeight * 5 + sizeDialogProgeString.Height), new SizeF(DialogWidth, sizeDialogProgeString2.Height)), stringFormat);
+			SizeF sizeDialogProgressString = outGraphics.MeasureString(DialogProgressString, new Font(fontTopDialog, FontStyle.Bold), (int)DialogWidth, stringFormat);
+			outGraphics.DrawString(DialogProgressString, new Font(fontTopDialog, FontStyle.Bold), Brushes.White, new RectangleF(new PointF(DialogX, DialogY + DialogLineHeight * 5), new SizeF(DialogWidth, sizeDialogProgressString.Height)), stringFormat);
+			SizeF sizeDialogProgressString2 = outGraphics.MeasureString(DialogProgressString2, new Font(fontTopDialog, FontStyle.Bold), (int)DialogWidth, stringFormat);
+			outGraphics.DrawString(DialogProgressString2, new Font(fontTopDialog, FontStyle.Bold), Brushes.White, new RectangleF(new PointF(DialogX, DialogY + DialogLineHeight * 5 + sizeDialogProgressString.Height), new SizeF(DialogWidth, sizeDialogProgressString2.Height)), stringFormat);
 
 			// str27 and str28 are not in the missing-resource checks. The right-hand text block is
 			// drawn only when both exist.
@@ -505,9 +505,9 @@ namespace XPreview.Modules.winntbb
 				outGraphics.DrawString(DialogString, new Font(DialogFont3, FontStyle.Bold), Brushes.White, new RectangleF(new PointF(DialogX3, DialogY3), new SizeF(DialogWidth3, sizeDialog3String.Height)), stringFormat);
 
 				// The second paragraph starts one blank font line below the first.
-				float DialogLineWidth4 = sizeDialog3String.Height + DialogFont3.GetHeight(outGraphics);
+				float DialogLineHeight4 = sizeDialog3String.Height + DialogFont3.GetHeight(outGraphics);
 				SizeF sizeDialog4String = outGraphics.MeasureString(DialogString2, DialogFont4, (int)DialogWidth3, stringFormat);
-				outGraphics.DrawString(DialogString2, DialogFont4, Brushes.White, new RectangleF(new PointF(DialogX3, DialogY3 + DialogLineWidth4), new SizeF(DialogWidth3, sizeDialog4String.Height)), stringFormat);
+				outGraphics.DrawString(DialogString2, DialogFont4, Brushes.White, new RectangleF(new PointF(DialogX3, DialogY3 + DialogLineHeight4), new SizeF(DialogWidth3, sizeDialog4String.Height)), stringFormat);
 			}
 
 			// These are the same positions as the five picture boxes: x from 550 in 14 px steps,
