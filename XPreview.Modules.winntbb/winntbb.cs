@@ -254,7 +254,7 @@ namespace XPreview.Modules.winntbb
 			{
 				// The replacements must run in this order. Given
 				// "|BS|104|BE||BS|105|BE||SS|3|SE|", this line first splits the bitmap group from
-				// the string group. Line 244 then gives "|BS|104, 105|BE|\n|SS|3|SE|". The final
+				// the string group. The next line then gives "|BS|104, 105|BE|\n|SS|3|SE|". The final
 				// text is "Bitmap(s) 104, 105 are missing.\n\nString(s) 3 are missing.\n". If the
 				// markers were expanded before the joins, the neighbouring ids would not merge
 				// into one list.
