@@ -21,11 +21,11 @@ namespace XPreview.ResourceManagement
             StringBuilder StrRes = new StringBuilder(512);
             // A return of zero means no string with this ID exists; anything longer than the
             // 512-character buffer is cut short.
-            int ImgLen = Win32API.User32.LoadString(hMod, (uint)ID, StrRes, StrRes.Capacity);
+            int StrLen = Win32API.User32.LoadString(hMod, (uint)ID, StrRes, StrRes.Capacity);
             // LoadString has already copied the text into StrRes, so the module can be freed
             // before the result is read.
             Win32API.Kernel32.FreeLibrary(hMod);
-            if (ImgLen > 0)
+            if (StrLen > 0)
             {
                 return StrRes.ToString();
             }
@@ -119,12 +119,12 @@ namespace XPreview.ResourceManagement
             }
             Win32API.Kernel32.FreeLibrary(hMod);
 
-            Icon IconPortion = new Icon(Icon.FromHandle(hImg),
-                                        Icon.FromHandle(hImg).Width,
-                                        Icon.FromHandle(hImg).Height);
+            Icon NewIcon = new Icon(Icon.FromHandle(hImg),
+                                    Icon.FromHandle(hImg).Width,
+                                    Icon.FromHandle(hImg).Height);
             Win32API.User32.DestroyIcon(hImg);
 
-            return IconPortion;
+            return NewIcon;
         }
 
         public static Bitmap ResizeBitmap(Bitmap OriginalBitmap, int NewWidth, int NewHeight)
